@@ -5,7 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using DataLayer;
-using Ionic.Utils.Zip;
+using Ionic.Zip;
 
 namespace HomeDMS
 {
@@ -353,6 +353,7 @@ namespace HomeDMS
             if (!_workingDir.Exists)
             {
                 _workingDir.Create();
+                _workingDir.Refresh();
             }
         }
 
@@ -430,7 +431,7 @@ namespace HomeDMS
             {
                 // An empty archive path puts the files at the root, matching the path the open
                 // handler reads.
-                zip.AddDirectory(_workingDir.FullName, string.Empty);
+                zip.UpdateDirectory(_workingDir.FullName, string.Empty);
                 zip.Save();
             }
             else

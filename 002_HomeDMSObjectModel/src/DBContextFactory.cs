@@ -32,7 +32,7 @@ namespace HomeDMSObjectModel
                 {
                     // The path is relative to the application base directory; an existing file is
                     // overwritten.
-                    var sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + logFileName);
+                    var sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + logFileName) { AutoFlush = true };
                     _dataBase.Log = sw;
                 }
 
@@ -42,6 +42,8 @@ namespace HomeDMSObjectModel
 
         public static void ClearContext()
         {
+            // The log file is released, so that the next context can write it again.
+            if (_dataBase != null && _dataBase.Log != null) _dataBase.Log.Dispose();
             _dataBase = null;
         }
     }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HomeDMSUtils;
 using System.Data.Linq;
 using System.Linq;
 using System;

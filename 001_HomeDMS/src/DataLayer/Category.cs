@@ -1,0 +1,7 @@
+namespace DataLayer
+{
+    public class Category
+    {
+        public string Name { get; set; }
+    }
+}
