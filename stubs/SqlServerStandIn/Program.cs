@@ -71,7 +71,7 @@ namespace SqlServerStandIn
                     {
                         case 0x12: PreLogin(); break;
                         case 0x10: Login(); break;
-                        case 0x01: SkipHeaders(r); Execute(Encoding.Unicode.GetString(r.ReadBytes(message.Length)), null, 0xFD); break;
+                        case 0x01: SkipHeaders(r); Execute(Encoding.Unicode.GetString(r.ReadBytes(message.Length)), new List<KeyValuePair<string, object>>(), 0xFD); break;
                         case 0x03: SkipHeaders(r); Rpc(r); break;
                         case 0x0E: SkipHeaders(r); TransactionRequest(r); break;
                         default: throw new NotSupportedException("TDS packet type " + type);
@@ -259,7 +259,7 @@ namespace SqlServerStandIn
             {
                 using (SqliteCommand command = new SqliteCommand(Rewrite(sql), _db, _transaction))
                 {
-                    foreach (KeyValuePair<string, object> parameter in parameters ?? new List<KeyValuePair<string, object>>())
+                    foreach (KeyValuePair<string, object> parameter in parameters)
                     {
                         command.Parameters.AddWithValue(parameter.Key, parameter.Value);
                     }
@@ -349,8 +349,8 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            // MORE | COUNT, for a SELECT (0xC1).
-            Done(0xFF, 0x11, 0xC1, rows.Count);
+            // MORE (COUNT is added with the count), for a SELECT (0xC1).
+            Done(0xFF, 0x01, 0xC1, rows.Count);
         }
 
         void EnvChange(byte type, byte[] newValue, byte[] oldValue, int unit)
