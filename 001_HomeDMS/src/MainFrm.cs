@@ -313,6 +313,8 @@ namespace HomeDMS
             FileInfo dbFile = new FileInfo(_appDir + @"\DMSDB.mdb");
             dbFile.CopyTo(_workingDir + "\\wrkdb.mdb");
             createHelper(_workingDir + "\\wrkdb.mdb");
+            // A new archive has no file yet, so the next Save asks for a name.
+            _openFileName = null;
 
             if (contentTree.Nodes.Count > 0)
             {
@@ -417,32 +419,47 @@ namespace HomeDMS
                 }
             }
             // The helper is released before zipping and recreated on the same working copy
-            // afterwards, so the database file is not in use while it is archived.
-            _dbhelper.Dispose();
+            // afterwards, so the database file is not in use while it is archived. With no
+            // archive created or opened there is no helper, and saveToFile says so.
+            if (_dbhelper != null)
+            {
+                _dbhelper.Dispose();
+            }
             saveToFile(_openFileName);
-            createHelper(_workingDir + "\\wrkdb.mdb");
+            if (_dbhelper != null)
+            {
+                createHelper(_workingDir + "\\wrkdb.mdb");
+            }
 
         }
 
         private void saveToFile(string fileName)
         {
-            ZipFile zip = new ZipFile(fileName);
-            if (_workingDir.Exists)
+            using (ZipFile zip = new ZipFile(fileName))
             {
-                // An empty archive path puts the files at the root, matching the path the open
-                // handler reads.
-                zip.UpdateDirectory(_workingDir.FullName, string.Empty);
-                zip.Save();
-            }
-            else
-            {
-                MessageBox.Show("No things to save!\nWorking directory is empty or not exists.\nCreate new file.", "Error",
-                                MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (_workingDir.Exists && _workingDir.GetFiles().Length > 0)
+                {
+                    // An empty archive path puts the files at the root, matching the path the open
+                    // handler reads.
+                    zip.UpdateDirectory(_workingDir.FullName, string.Empty);
+                    zip.Save();
+                }
+                else
+                {
+                    MessageBox.Show("No things to save!\nWorking directory is empty or not exists.\nCreate new file.", "Error",
+                                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
         }
 
         private void newCatMnuItem_Click(object sender, EventArgs e)
         {
+            if (_dbhelper == null)
+            {
+                MessageBox.Show("No file is open!\nCreate new file or open one.", "Error",
+                                MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             string catName = InputForm.ShowInput("Enter category name", "Question");
             // A null or empty name, as on cancel, adds nothing.
             if (!String.IsNullOrEmpty(catName))
@@ -488,9 +505,15 @@ namespace HomeDMS
             if (result == DialogResult.OK)
             {
                 _openFileName = saveFileDialog.FileName;
-                _dbhelper.Dispose();
+                if (_dbhelper != null)
+                {
+                    _dbhelper.Dispose();
+                }
                 saveToFile(_openFileName);
-                createHelper(_workingDir + "\\wrkdb.mdb");
+                if (_dbhelper != null)
+                {
+                    createHelper(_workingDir + "\\wrkdb.mdb");
+                }
             }
 
         }

@@ -42,8 +42,13 @@ namespace HomeDMSObjectModel
 
         public static void ClearContext()
         {
-            // The log file is released, so that the next context can write it again.
-            if (_dataBase != null && _dataBase.Log != null) _dataBase.Log.Dispose();
+            // The log file and the context are released, so that the next context can write the
+            // log again.
+            if (_dataBase != null)
+            {
+                if (_dataBase.Log != null) _dataBase.Log.Dispose();
+                _dataBase.Dispose();
+            }
             _dataBase = null;
         }
     }

@@ -81,6 +81,7 @@ namespace HomeDMS.Tests
             DBContextFactory.CurrentDB = other;
             Assert.Same(_context, DBContextFactory.GetCurrentContext());
             DBContextFactory.ClearContext();
+            Assert.ThrowsAny<Exception>(() => _context.Connection);
             DataContext next = DBContextFactory.GetCurrentContext();
             Assert.NotSame(_context, next);
             Assert.Equal(new SqlConnectionStringBuilder(other).DataSource, ((SqlConnection)next.Connection).DataSource);

@@ -176,6 +176,33 @@ namespace HomeDMS.Tests
 
             ChooseFile(form, "openFileMnuItem", "openFileDialog", Archive);
             Assert.Equal(new[] { "Bills", "Letters" }, Tree(form));
+
+            // After New, Save asks again instead of writing the empty archive over the opened one.
+            Click(form, "newFileMnuItem");
+            Answer(dialog => dialog.CancelButton.PerformClick());
+            Click(form, "saveFileMnuItem");
+            ChooseFile(form, "openFileMnuItem", "openFileDialog", Archive);
+            Assert.Equal(new[] { "Bills", "Letters" }, Tree(form));
+        }
+
+        [Fact]
+        public void WithNoArchiveNewCategorySaveAndSaveAsOnlyShowAMessage()
+        {
+            MainFrm form = Start();
+            List<string> messages = new List<string>();
+            Action<Form> readMessage = message => { messages.Add(message.Text); message.Close(); };
+            Answer(readMessage);
+            Click(form, "newCatMnuItem");
+            foreach (string menuItem in new[] { "saveFileMnuItem", "saveFileAsMnuItem" })
+            {
+                Get<FileDialog>(form, "saveFileDialog").FileName = Archive;
+                Answer(dialog => { Answer(readMessage); dialog.AcceptButton.PerformClick(); });
+                Click(form, menuItem);
+            }
+            Assert.Equal(new[] { "Error", "Error", "Error" }, messages);
+            Assert.False(File.Exists(Archive));
+            form.Close();
+            Assert.Empty(Tree(Start()));
         }
 
         [Fact]
