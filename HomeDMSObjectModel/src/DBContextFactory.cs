@@ -2,7 +2,6 @@ using System;
 using System.Configuration;
 using System.Data.Linq;
 using System.IO;
-using HomeDMSObjectModel;
 
 
 namespace HomeDMSObjectModel
@@ -32,8 +31,7 @@ namespace HomeDMSObjectModel
                 {
                     // The path is relative to the application base directory; an existing file is
                     // overwritten.
-                    var sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + logFileName) { AutoFlush = true };
-                    _dataBase.Log = sw;
+                    _dataBase.Log = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + logFileName) { AutoFlush = true };
                 }
 
             }
